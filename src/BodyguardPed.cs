@@ -788,9 +788,9 @@ namespace PedSelector
                             if (!isHostile && HateGangs)
                             {
                                 int pedType = (int)ptype;
-                                // Gang membership is treated as the PedType integer range 4 to 14
-                                // inclusive.
-                                bool isGang = (pedType >= 4 && pedType <= 14);
+                                // Gang membership is treated as the PedType integer range 7 to 14
+                                // inclusive, after civilians (4, 5) and cops (6).
+                                bool isGang = (pedType >= 7 && pedType <= 14);
                                 if (isGang)
                                 {
                                     float distToPlayer = player.Position.DistanceTo(ped.Position);

@@ -168,7 +168,7 @@ namespace PedSelector.Tests
         [InlineData("DefaultHateGangs", "g_m_y_lost_01", 7)]
         [InlineData("DefaultHateMerryweather", "s_m_y_merryweather_01", 4)]
         [InlineData("DefaultHateFIB", "s_m_m_fibsec_01", 4)]
-        public void Threat_HatedFactionsAreEngaged(string setting, string model, int pedType)
+        public void Threat_HatedFactionsAreEngaged_ButNotBystanders(string setting, string model, int pedType)
         {
             foreach (bool hated in new[] { false, true })
             {
@@ -176,8 +176,11 @@ namespace PedSelector.Tests
                 Start("[BodyguardRelationships]\n" + setting + " = " + hated + "\n");
                 Ped guard = SpawnGuard();
                 Ped ped = AddPed(model, 10f, 10f, pedType);
+                AddPed("s_m_y_cop_01", -5f, 5f, 6);
+                AddPed("a_m_y_business_01", 5f, -5f);
                 Frames(TaskPass);
                 Assert.Equal(hated, guard.IsInCombatAgainst(ped));
+                Assert.Equal(hated ? "TASK_COMBAT_PED" : "TASK_STAND_STILL", guard.LastTask);
             }
         }
 
