@@ -30,6 +30,7 @@ namespace PedSelector
         private readonly NativeMenu _mainMenu = new NativeMenu("PedSelector", "Bodyguards");
         private readonly List<NativeMenu> _menus = new List<NativeMenu>();
         private readonly List<BodyguardPed> _guards = new List<BodyguardPed>();
+        private readonly Dictionary<BodyguardPed, NativeListItem<BodyguardPed.BehaviorMode>> _behaviorItems = new Dictionary<BodyguardPed, NativeListItem<BodyguardPed.BehaviorMode>>();
         private int _spawnCount = 0;
 
         public Main()
@@ -55,7 +56,11 @@ namespace PedSelector
 
             _pool.Process();
             foreach (var guard in _guards)
+            {
                 guard.UpdateAI();
+                // The Stealth and Defensive commands set the behavior; the menu shows it.
+                _behaviorItems[guard].SelectedItem = guard.CurrentBehavior;
+            }
         }
 
         private void OnKeyDown(object sender, KeyEventArgs e)
@@ -139,6 +144,7 @@ namespace PedSelector
             var menu = new NativeMenu(guard.CustomName, GuardSubtitle(guard));
             AddList(menu, "Command", guard.CurrentCommand, v => guard.CurrentCommand = v);
             var behavior = AddList(menu, "Behavior", guard.CurrentBehavior, v => guard.CurrentBehavior = v);
+            _behaviorItems[guard] = behavior;
             var difficulty = AddList(menu, "Difficulty", guard.CurrentDifficulty, v => guard.CurrentDifficulty = v);
 
             var loadout = new NativeListItem<string>("Loadout", Loadouts.Keys.ToArray());

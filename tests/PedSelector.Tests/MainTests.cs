@@ -270,16 +270,18 @@ namespace PedSelector.Tests
         }
 
         [Fact]
-        public void Command_Defensive_BacksAwayFromACloseThreat()
+        public void Command_Defensive_BacksAwayFromACloseThreat_AndTheOpenMenuShowsItsBehavior()
         {
             Start();
             Ped guard = SpawnGuard();
             SetGuardItem(0, 2);
+            Press(Keys.L, Keys.Down, Keys.Return);
             Host.Attack(AddPed("g_m_y_lost_01", 2f, 6f));
 
             Frames(TaskPass);
             Assert.Equal("TASK_FOLLOW_NAV_MESH_TO_COORD", guard.LastTask);
             Assert.Equal(-4f, Arg(guard, 2));
+            Assert.Contains("Behavior < Defensive >", Output.ToString());
         }
 
         [Fact]
