@@ -46,8 +46,14 @@ namespace PedSelector
                         // The speed only selects the clipset: 10 or above picks the sprint set,
                         // anything lower the jog set.
                         string clipset = Speed >= 10.0f ? SPRINT_CLIPSET : FAST_CLIPSET;
-                        Function.Call(Hash.SET_PED_MOVEMENT_CLIPSET, _ped.Handle, clipset, BLEND_TIME);
-                        _clipsetApplied = true;
+                        // The clipset is requested until it has loaded, and only a loaded one is
+                        // set, so the flag stays clear until the call can take effect.
+                        Function.Call(Hash.REQUEST_ANIM_SET, clipset);
+                        if (Function.Call<bool>(Hash.HAS_ANIM_SET_LOADED, clipset))
+                        {
+                            Function.Call(Hash.SET_PED_MOVEMENT_CLIPSET, _ped.Handle, clipset, BLEND_TIME);
+                            _clipsetApplied = true;
+                        }
                     }
                 }
                 else

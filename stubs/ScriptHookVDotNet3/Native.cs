@@ -7,9 +7,9 @@ namespace GTA.Native
 {
     public enum Hash : ulong
     {
-        GET_PLAYER_GROUP, GET_PLAYER_WANTED_LEVEL, GET_VEHICLE_MAX_NUMBER_OF_PASSENGERS,
+        GET_PLAYER_GROUP, GET_PLAYER_WANTED_LEVEL, GET_VEHICLE_MAX_NUMBER_OF_PASSENGERS, HAS_ANIM_SET_LOADED,
         HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY, HAS_ENTITY_CLEAR_LOS_TO_ENTITY, IS_PED_GROUP_MEMBER,
-        IS_PED_SHOOTING, IS_VEHICLE_SEAT_FREE, RESET_PED_MOVEMENT_CLIPSET, SET_CURRENT_PED_WEAPON,
+        IS_PED_SHOOTING, IS_VEHICLE_SEAT_FREE, REQUEST_ANIM_SET, RESET_PED_MOVEMENT_CLIPSET, SET_CURRENT_PED_WEAPON,
         SET_PED_ACCURACY, SET_PED_AS_GROUP_MEMBER, SET_PED_CAN_SWITCH_WEAPON, SET_PED_COMBAT_ABILITY,
         SET_PED_COMBAT_ATTRIBUTES, SET_PED_COMBAT_MOVEMENT, SET_PED_COMBAT_RANGE, SET_PED_FLEE_ATTRIBUTES,
         SET_PED_HEARING_RANGE, SET_PED_KEEP_TASK, SET_PED_MOVEMENT_CLIPSET, SET_PED_SEEING_RANGE,
@@ -88,8 +88,14 @@ namespace GTA.Native
                 case Hash.SET_PED_ACCURACY:
                     if (ped != null) ped.Accuracy = (int)args[1];
                     break;
+                // A requested clip set streams in by the next frame; only a loaded one can be set.
+                case Hash.REQUEST_ANIM_SET:
+                    Host.RequestedAnimSets.Add((string)args[0]);
+                    break;
+                case Hash.HAS_ANIM_SET_LOADED:
+                    return Host.LoadedAnimSets.Contains((string)args[0]);
                 case Hash.SET_PED_MOVEMENT_CLIPSET:
-                    if (ped != null) ped.MovementClipset = (string)args[1];
+                    if (ped != null && Host.LoadedAnimSets.Contains((string)args[1])) ped.MovementClipset = (string)args[1];
                     break;
                 case Hash.RESET_PED_MOVEMENT_CLIPSET:
                     if (ped != null) ped.MovementClipset = null;

@@ -45,6 +45,8 @@ namespace GTA
         internal static readonly List<Script> Scripts = new List<Script>();
         internal static readonly List<Keys> FrameKeys = new List<Keys>();
         private static readonly List<Keys> PressedKeys = new List<Keys>();
+        internal static readonly HashSet<string> RequestedAnimSets = new HashSet<string>();
+        internal static readonly HashSet<string> LoadedAnimSets = new HashSet<string>();
 
         static Host() { Reset(); }
 
@@ -59,6 +61,8 @@ namespace GTA
             Scripts.Clear();
             FrameKeys.Clear();
             PressedKeys.Clear();
+            RequestedAnimSets.Clear();
+            LoadedAnimSets.Clear();
             GTA.UI.Notification.Posted.Clear();
             Game.GameTime = 0;
             Game.Player.WantedLevel = 0;
@@ -99,6 +103,7 @@ namespace GTA
             FrameKeys.Clear();
             FrameKeys.AddRange(PressedKeys);
             PressedKeys.Clear();
+            LoadedAnimSets.UnionWith(RequestedAnimSets);
             foreach (Script script in Scripts.ToList()) script.RaiseTick();
         }
 
