@@ -263,15 +263,16 @@ namespace PedSelector
 
             if (CurrentCommand == CommandMode.Attack)
             {
-                // Attack falls back to following when there is no threat. It bypasses Passive
-                // behavior and the vehicle exit.
+                // Attack falls back to following, into the player's vehicle too, when there is no
+                // threat. It bypasses Passive behavior and the vehicle exit.
                 Ped cmdEnemy = FindBestThreat(player);
                 if (cmdEnemy != null)
                 {
                     ExecuteAdvancedCombat(player, cmdEnemy);
                     return;
                 }
-                FollowPlayer(player);
+                if (player.IsInVehicle()) HandleVehicleFollow(player);
+                else FollowPlayer(player);
                 return;
             }
 

@@ -230,12 +230,16 @@ namespace PedSelector.Tests
         }
 
         [Fact]
-        public void Command_Attack_FightsEvenWhenPassive()
+        public void Command_Attack_FightsEvenWhenPassive_AndWithNoThreatBoardsThePlayersVehicle()
         {
             Start();
             Ped guard = SpawnGuard();
             SetGuardItem(1, 3);
             SetGuardItem(0, 1);
+            Host.Seat(Player, Host.AddVehicle("car", Player.Position, 3), -1);
+            Frames(TaskPass);
+            Assert.Equal("TASK_ENTER_VEHICLE", guard.LastTask);
+
             Ped attacker = AddPed("g_m_y_lost_01", 2f, 20f);
             Host.Attack(attacker);
 
