@@ -588,10 +588,15 @@ namespace PedSelector
             if (CurrentBehavior == BehaviorMode.Defensive)
             {
                 // Defensive keeps distance. Under 6 m it backs off 7 m. From 6 to 22 m it moves to
-                // 2 m in front of the player toward the enemy and engages. Farther out it just
-                // engages.
+                // 2 m in front of the player toward the enemy, and engages once within 2 m of that
+                // spot. Farther out it just engages.
                 if (dist < 6f) { TaskGoTo(GetRetreatPosition(enemy.Position, 7f), true, 1200); _lastState = GuardState.Retreating; }
-                else if (dist < 22f) { TaskGoTo(GetProtectPosition(player, enemy), true, 900); TaskCombat(enemy); _lastState = GuardState.Fighting; }
+                else if (dist < 22f)
+                {
+                    Vector3 protect = GetProtectPosition(player, enemy);
+                    if (Parent.Position.DistanceTo(protect) > 2f) TaskGoTo(protect, true, 900); else TaskCombat(enemy);
+                    _lastState = GuardState.Fighting;
+                }
                 else { TaskCombat(enemy); _lastState = GuardState.Fighting; }
             }
             else if (CurrentBehavior == BehaviorMode.Stealth)

@@ -280,12 +280,22 @@ namespace PedSelector.Tests
             Ped guard = SpawnGuard();
             SetGuardItem(0, 2);
             Press(Keys.L, Keys.Down, Keys.Return);
-            Host.Attack(AddPed("g_m_y_lost_01", 2f, 6f));
+            Ped attacker = AddPed("g_m_y_lost_01", 2f, 6f);
+            Host.Attack(attacker);
 
             Frames(TaskPass);
             Assert.Equal("TASK_FOLLOW_NAV_MESH_TO_COORD", guard.LastTask);
             Assert.Equal(-4f, Arg(guard, 2));
             Assert.Contains("Behavior < Defensive >", Output.ToString());
+
+            // Farther out it first steps in front of the player, then fights from there.
+            attacker.Position = new Vector3(0f, 15f, 0f);
+            Frames(TaskPass);
+            Assert.Equal("TASK_FOLLOW_NAV_MESH_TO_COORD", guard.LastTask);
+            Assert.Equal(2f, Arg(guard, 2));
+            guard.Position = new Vector3(0f, 2f, 0f);
+            Frames(TaskPass);
+            Assert.True(guard.IsInCombatAgainst(attacker));
         }
 
         [Fact]
