@@ -405,7 +405,17 @@ namespace PedSelector
             if (loadout == null || Parent == null || !Parent.Exists()) return;
 
             CurrentLoadout = loadout;
+            // The old class's bonuses and combat attributes give way to the new class's. What
+            // level-ups added to the multipliers stays.
+            float reaction = ReactionTimeMultiplier, accuracy = AccuracyMultiplier, durability = DurabilityMultiplier;
+            ReactionTimeMultiplier = AccuracyMultiplier = DurabilityMultiplier = 1.0f;
+            InitializeClassBonuses();
+            reaction -= ReactionTimeMultiplier; accuracy -= AccuracyMultiplier; durability -= DurabilityMultiplier;
+            ReactionTimeMultiplier = AccuracyMultiplier = DurabilityMultiplier = 1.0f;
             CurrentClass = loadout.Class;
+            InitializeClassBonuses();
+            ReactionTimeMultiplier += reaction; AccuracyMultiplier += accuracy; DurabilityMultiplier += durability;
+            ApplyCombatAttributes();
             CurrentArmor = loadout.Armor;
             CurrentBehavior = loadout.Behavior;
             CurrentDifficulty = loadout.Difficulty;

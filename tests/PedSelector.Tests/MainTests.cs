@@ -308,7 +308,7 @@ namespace PedSelector.Tests
             Assert.Equal(WeaponHash.MarksmanRifle, guard.Weapons.Current.Hash);
             Assert.True(guard.Weapons.HasWeapon(WeaponHash.SNSPistol) && guard.Weapons.HasWeapon(WeaponHash.SwitchBlade));
             Assert.False(guard.Weapons.HasWeapon(WeaponHash.AssaultRifle));
-            Assert.Equal(640, guard.MaxHealth);
+            Assert.Equal(320, guard.MaxHealth);
             Assert.Equal(50, guard.Armor);
             Assert.Equal(95, guard.Accuracy);
             Assert.Contains("Behavior < Assault >", Output.ToString());
