@@ -81,7 +81,7 @@ namespace PedSelector
         public int TotalDamageTaken { get; set; } = 0;
         public int HeadshotCount { get; set; } = 0;
         public float AccuracyPercentage { get; set; } = 0f;
-        public int Shotsfired { get; set; } = 0;
+        public int ShotsFired { get; set; } = 0;
         public int ShotsHit { get; set; } = 0;
         public int CombatSessionsWon { get; set; } = 0;
         public int DeathCount { get; set; } = 0;
