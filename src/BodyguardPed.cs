@@ -524,21 +524,21 @@ namespace PedSelector
             {
                 int h = Parent.Handle;
 
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 0, false);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 1, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 2, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 3, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 5, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 46, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 52, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 17, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 13, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 58, true);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 72, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.CanUseCover, false);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.CanUseVehicles, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.CanDoDrivebys, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.CanLeaveVehicle, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.CanFightArmedWhenUnarmed, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.AlwaysFight, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.IgnoreTrafficWhenDriving, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.CanCharge, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.UseBlindFire, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.UseProximityFiring, true);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.DisableBulletReactions, true);
 
                 // Never flee
                 Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, h, 0, false);
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, 17, false);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, h, (int)BodyguardCombatAttribute.CanCharge, false);
 
                 // Sight and hearing
                 Function.Call(Hash.SET_PED_SEEING_RANGE, Parent.Handle, 120f);
@@ -727,13 +727,13 @@ namespace PedSelector
                 float hpRatio = Parent.Health / (float)Math.Max(1, Parent.MaxHealth);
                 bool belowThreshold = hpRatio < TacticalRetreatHealthThreshold;
                 bool belowCritical = hpRatio < TacticalRetreatHealthThreshold * 1.8f;
-                // Attribute 0 is switched back off whenever retreat ends. That keeps it from
+                // CanUseCover is switched back off whenever retreat ends. That keeps it from
                 // staying set after health recovers.
-                if (!belowThreshold) { IsTacticalRetreating = false; Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, Parent.Handle, 0, false); return; }
+                if (!belowThreshold) { IsTacticalRetreating = false; Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, Parent.Handle, (int)BodyguardCombatAttribute.CanUseCover, false); return; }
                 // Aggressive and Assault never retreat, no matter how much health is left.
-                if (CurrentBehavior == BehaviorMode.Aggressive || CurrentBehavior == BehaviorMode.Assault) { IsTacticalRetreating = false; Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, Parent.Handle, 0, false); return; }
+                if (CurrentBehavior == BehaviorMode.Aggressive || CurrentBehavior == BehaviorMode.Assault) { IsTacticalRetreating = false; Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, Parent.Handle, (int)BodyguardCombatAttribute.CanUseCover, false); return; }
                 IsTacticalRetreating = belowCritical;
-                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, Parent.Handle, 0, belowCritical);
+                Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, Parent.Handle, (int)BodyguardCombatAttribute.CanUseCover, belowCritical);
             }
             catch { }
         }
