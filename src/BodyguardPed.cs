@@ -869,7 +869,7 @@ namespace PedSelector
                     // wanted-level or hated cops.
                     float score = dP + dC * 0.35f;
                     // Aggressively prioritize active combat threats vs rando civilians
-                    if (ped.IsInCombatAgainst(player)) score -= MAX_ENTER_DIST;
+                    if (ped.IsInCombatAgainst(player)) score -= 25f;
                     if (HasLineOfSight(ped)) score -= 10f;
                     try {
                         PedType pt2 = ped.PedType;
