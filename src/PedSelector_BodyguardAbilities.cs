@@ -8,11 +8,11 @@ namespace PedSelector
     public abstract class BodyguardAbility
     {
         protected readonly GTA.Ped _ped;
-            /// <summary>
-            /// Subclasses must pass the ped they act on, and it cannot be swapped afterwards
-            /// because the field is readonly.
-            /// </summary>
-            protected BodyguardAbility(GTA.Ped ped){{ _ped = ped; }}
+        /// <summary>
+        /// Subclasses must pass the ped they act on, and it cannot be swapped afterwards
+        /// because the field is readonly.
+        /// </summary>
+        protected BodyguardAbility(GTA.Ped ped) { _ped = ped; }
         /// <summary>
         /// Each concrete ability puts its per-tick behaviour here.
         /// </summary>
