@@ -3,7 +3,6 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using System.Collections.Generic;
-using PedSelector;
 
 namespace PedSelector
 {
@@ -279,7 +278,7 @@ namespace PedSelector
             // Defensive and Spread only set state here. They then fall through to the normal
             // threat and follow logic below.
             if (CurrentCommand == CommandMode.Defensive)
-                CurrentBehavior = BodyguardPed.BehaviorMode.Defensive;
+                CurrentBehavior = BehaviorMode.Defensive;
             if (CurrentCommand == CommandMode.Spread)
                 FormationOffset = GetSpreadOffset();
 
